@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TordaRix
+{
+    public partial class App : Application
+    {
+    }
+}
