@@ -266,7 +266,7 @@ namespace TordaRix
         /// 1234567890. "20123456789" gives ZEROSLEFT "N" and leaves UserWithoutZeros untouched.
         /// Longer input is returned unchanged, and a null id throws.
         /// </summary>
-        string LongUserID(string UserID)
+        internal static string LongUserID(string UserID)
         {
             //
             // Suponiendo que lo que llega es sin ZEROS a la izquierda (11)

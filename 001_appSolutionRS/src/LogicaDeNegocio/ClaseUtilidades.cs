@@ -433,7 +433,7 @@ namespace LogicaDeNegocio
 
             // the plain text value must be correct.
 
-            return (hash == expectedHashString);
+            return (hash64 == expectedHashString);
 
         }
 

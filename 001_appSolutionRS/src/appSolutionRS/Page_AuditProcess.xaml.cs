@@ -147,17 +147,7 @@ namespace appSolutionRS
                 dt_uCert.Columns.Add(dc04);
             }
 
-            try
-            {
-                // Parses with the current culture: day/month first, month/day on failure. A day of
-                // 12 or less parses in either order, so on a month-first culture those dates come
-                // back swapped.
-                dateSelection = Convert.ToDateTime(Calendar1.SelectedDate.Value.Day.ToString() + "/" + Calendar1.SelectedDate.Value.Month.ToString() + "/" + Calendar1.SelectedDate.Value.Year.ToString());
-            }
-            catch
-            {
-                dateSelection = Convert.ToDateTime(Calendar1.SelectedDate.Value.Month.ToString() + "/" + Calendar1.SelectedDate.Value.Day.ToString() + "/" + Calendar1.SelectedDate.Value.Year.ToString());
-            }
+            dateSelection = Calendar1.SelectedDate.Value.Date;
 
             strDB = "SELECT * FROM cynovo_AuditRSlog WHERE auDateTime >= @auDateTime AND auCompany = @auCompany ORDER BY auDateTime DESC";
             cmd = new cmDB_app();
@@ -225,6 +215,39 @@ namespace appSolutionRS
             lbFinalMsg.Visibility = Visibility.Visible;
             lbFinalMsg.Foreground = Brushes.Green;
 
+        }
+
+        /// <summary>
+        /// Writes the grid's table to a workbook in the shared folder, named after the company and
+        /// the date chosen: a header row with the column names, then one row per record.
+        /// </summary>
+        private void CreateExcel()
+        {
+            Excel.Application xlApp = new Excel.Application();
+            Excel.Workbook xlWorkBook = xlApp.Workbooks.Add();
+            Excel.Worksheet xlWorkSheet = (Excel.Worksheet)xlWorkBook.Worksheets[1];
+
+            for (int j = 0; j < dt_uCert.Columns.Count; j++)
+            {
+                xlWorkSheet.Cells[1, j + 1] = dt_uCert.Columns[j].ColumnName;
+            }
+
+            for (int i = 0; i < dt_uCert.Rows.Count; i++)
+            {
+                for (int j = 0; j < dt_uCert.Columns.Count; j++)
+                {
+                    xlWorkSheet.Cells[i + 2, j + 1] = dt_uCert.Rows[i][j].ToString();
+                }
+            }
+
+            string fileExcel = IOPath.Combine(acpLocalShareFolder, "AuditRS_" + acpCompanyCodeSelected + "_" + Calendar1.SelectedDate.Value.ToString("yyyyMMdd") + ".xlsx");
+            xlWorkBook.SaveAs(fileExcel);
+            xlWorkBook.Close();
+            xlApp.Quit();
+
+            releaseObject(xlWorkSheet);
+            releaseObject(xlWorkBook);
+            releaseObject(xlApp);
         }
 
         private void releaseObject(object obj)

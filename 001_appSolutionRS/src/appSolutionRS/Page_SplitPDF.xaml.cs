@@ -600,6 +600,7 @@ namespace appSolutionRS
                     worker.ReportProgress(porc, "Renombrando los recibos con CUIL de empleado ...");
 
                     archivoOrigen = file.FullName;
+                    ficheroPDFIndexar = archivoOrigen;
                     // Every file in the working folder is read, which is why that folder is
                     // emptied before splitting.
                     textoIndexadoPDFActual = util.obtenerTextoFicheroPDF(file.FullName);
@@ -623,8 +624,13 @@ namespace appSolutionRS
                 {
                     idx++;
 
-                    // The scan moves one character at a time. Substring throws once idx + 13
-                    // passes the end of the text, so a text with no match ends in the outer catch.
+                    // The scan moves one character at a time and ends, with no match, where
+                    // fewer than 13 characters are left.
+                    if (idx + 13 > textoIndexadoPDFActual.Length)
+                    {
+                        correcto = false;
+                        break;
+                    }
                     if (textoIndexadoPDFActual.Substring(idx, 13) == "27-00000000-1")
                     {
                         correcto = false;
