@@ -200,6 +200,11 @@ namespace SqlServerStandIn
         {
             int count = reader.FieldCount;
             var types = Enumerable.Range(0, count).Select(reader.GetFieldType).ToArray();
+            byte[] kinds = types.Select(t => t == typeof(int) || t == typeof(short) || t == typeof(long) ? (byte)0x26
+                                           : t == typeof(decimal) ? (byte)0x6A
+                                           : t == typeof(DateTime) ? (byte)0x6F
+                                           : (byte)0xE7).ToArray();
+            byte[] sizes = types.Select(t => t == typeof(long) ? (byte)8 : (byte)4).ToArray();
             var schema = reader.GetColumnSchema();
             var rows = new List<object[]>();
             while (reader.Read())
@@ -208,7 +213,7 @@ namespace SqlServerStandIn
                 reader.GetValues(row);
                 rows.Add(row);
             }
-            var scales = Enumerable.Range(0, count).Select(i => types[i] != typeof(decimal) ? 0
+            var scales = Enumerable.Range(0, count).Select(i => kinds[i] != 0x6A ? 0
                 : schema[i].NumericScale ?? rows.Select(row => row[i] is decimal d ? Tds.Scale(d) : 0).DefaultIfEmpty().Max()).ToArray();
 
             w.Write((byte)0x81);
@@ -217,23 +222,22 @@ namespace SqlServerStandIn
             {
                 w.Write(0);
                 w.Write((ushort)0x0001);
-                if (types[i] == typeof(int) || types[i] == typeof(short) || types[i] == typeof(long))
+                switch (kinds[i])
                 {
-                    w.Write(new byte[] { 0x26, (byte)(types[i] == typeof(long) ? 8 : 4) });
-                }
-                else if (types[i] == typeof(decimal))
-                {
-                    w.Write(new byte[] { 0x6A, 17, 38, (byte)scales[i] });
-                }
-                else if (types[i] == typeof(DateTime))
-                {
-                    w.Write(new byte[] { 0x6F, 8 });
-                }
-                else
-                {
-                    w.Write((byte)0xE7);
-                    w.Write((ushort)8000);
-                    w.Write(Tds.Collation);
+                    case 0x26:
+                        w.Write(new byte[] { 0x26, sizes[i] });
+                        break;
+                    case 0x6A:
+                        w.Write(new byte[] { 0x6A, 17, 38, (byte)scales[i] });
+                        break;
+                    case 0x6F:
+                        w.Write(new byte[] { 0x6F, 8 });
+                        break;
+                    default:
+                        w.Write((byte)0xE7);
+                        w.Write((ushort)8000);
+                        w.Write(Tds.Collation);
+                        break;
                 }
                 BVarChar(reader.GetName(i));
             }
@@ -245,18 +249,18 @@ namespace SqlServerStandIn
                 {
                     object value = row[i];
                     bool isNull = value == null || value is DBNull;
-                    if (types[i] == typeof(int) || types[i] == typeof(short) || types[i] == typeof(long))
+                    if (kinds[i] == 0x26)
                     {
-                        w.Write((byte)(isNull ? 0 : types[i] == typeof(long) ? 8 : 4));
-                        if (!isNull && types[i] == typeof(long)) w.Write(Convert.ToInt64(value));
-                        if (!isNull && types[i] != typeof(long)) w.Write(Convert.ToInt32(value));
+                        w.Write(isNull ? (byte)0 : sizes[i]);
+                        if (!isNull && sizes[i] == 8) w.Write(Convert.ToInt64(value));
+                        if (!isNull && sizes[i] == 4) w.Write(Convert.ToInt32(value));
                     }
-                    else if (types[i] == typeof(decimal))
+                    else if (kinds[i] == 0x6A)
                     {
                         w.Write((byte)(isNull ? 0 : 17));
                         if (!isNull) Tds.WriteDecimal(w, (decimal)value, scales[i]);
                     }
-                    else if (types[i] == typeof(DateTime))
+                    else if (kinds[i] == 0x6F)
                     {
                         w.Write((byte)(isNull ? 0 : 8));
                         if (!isNull) Tds.WriteDateTime(w, (DateTime)value);
@@ -313,7 +317,8 @@ namespace SqlServerStandIn
         public void Rpc(byte[] message, Reply reply)
         {
             var errors = new List<string>();
-            var r = new BinaryReader(new MemoryStream(message, BitConverter.ToInt32(message, 0), message.Length - BitConverter.ToInt32(message, 0)));
+            int headers = BitConverter.ToInt32(message, 0);
+            var r = new BinaryReader(new MemoryStream(message, headers, message.Length - headers));
             if (r.ReadUInt16() != 0xFFFF || r.ReadUInt16() != 10)
             {
                 reply.Error("Solo se admite sp_executesql");
