@@ -82,6 +82,7 @@ namespace iTextSharp.text.pdf
 
         public static PdfWriter GetInstance(Document document, Stream os)
         {
+            document.Output = os;
             return new PdfWriter(lgpl::iTextSharp.text.pdf.PdfWriter.GetInstance(document.Inner, os));
         }
 
@@ -104,6 +105,7 @@ namespace iTextSharp.text.pdf
 
         public PdfCopy(Document document, Stream os)
         {
+            document.Output = os;
             inner = new lgpl::iTextSharp.text.pdf.PdfCopy(document.Inner, os);
         }
 
@@ -183,7 +185,7 @@ namespace iTextSharp.text.pdf
         public static PdfStamper CreateSignature(PdfReader reader, Stream os, char pdfVersion, string tempFile, bool append)
         {
             var stamper = lgpl::iTextSharp.text.pdf.PdfStamper.CreateSignature(reader.Inner, os, pdfVersion, tempFile, append);
-            return new PdfStamper { SignatureAppearance = new PdfSignatureAppearance(stamper.SignatureAppearance) };
+            return new PdfStamper { SignatureAppearance = new PdfSignatureAppearance(stamper.SignatureAppearance) { Output = os } };
         }
     }
 
@@ -197,6 +199,11 @@ namespace iTextSharp.text.pdf
         }
 
         internal readonly lgpl::iTextSharp.text.pdf.PdfSignatureAppearance Inner;
+
+        /// <summary>
+        /// The stream that the stamper was given; making the signature closes it, as in iTextSharp 5.
+        /// </summary>
+        internal Stream Output;
 
         internal PdfSignatureAppearance(lgpl::iTextSharp.text.pdf.PdfSignatureAppearance inner)
         {

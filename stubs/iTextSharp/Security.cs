@@ -190,6 +190,7 @@ namespace iTextSharp.text.pdf.security
             var tsa = (tsaClient as TSAClientBouncyCastle)?.Inner;
             lgpl::iTextSharp.text.pdf.security.MakeSignature.SignDetached(sap.Inner, signature, chain, crls, ocsp, tsa, estimatedSize,
                                                                        lgpl::iTextSharp.text.pdf.security.CryptoStandard.Cms);
+            sap.Output.Close();
         }
     }
 }

@@ -22,6 +22,11 @@ namespace iTextSharp.text
     {
         internal readonly lgpl::iTextSharp.text.Document Inner;
 
+        /// <summary>
+        /// The stream that a writer or a copy was given for this document; closing the document closes it, as in iTextSharp 5.
+        /// </summary>
+        internal System.IO.Stream Output;
+
         public Document()
         {
             Inner = new lgpl::iTextSharp.text.Document();
@@ -40,6 +45,7 @@ namespace iTextSharp.text
         public void Close()
         {
             Inner.Close();
+            Output?.Close();
         }
     }
 
