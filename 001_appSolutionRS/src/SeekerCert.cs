@@ -46,7 +46,7 @@ public class SeekerCert
                     enumerator.MoveNext();
                     certSelected = enumerator.Current;
 
-                    if ((RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke))
+                    if ((!RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke))
                     {
                         if ((certSelected.HasPrivateKey))
                         {
@@ -139,7 +139,7 @@ public class SeekerCert
             {
                 certSelected = new X509Certificate2(collection[wstoreFound].Handle);
 
-                if ((RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke))
+                if ((!RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke))
                 {
                     if ((certSelected.HasPrivateKey))
                     {
@@ -180,7 +180,7 @@ public class SeekerCert
                     enumerator.MoveNext();
                     certSelected = enumerator.Current;
 
-                    if ((RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke))
+                    if ((!RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke))
                     {
                         if ((certSelected.HasPrivateKey))
                         {
@@ -273,7 +273,7 @@ public class SeekerCert
             {
                 certSelected = new X509Certificate2(collection[kFound].Handle);
 
-                if ((RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke))
+                if ((!RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke))
                 {
                     if ((certSelected.HasPrivateKey))
                     {
