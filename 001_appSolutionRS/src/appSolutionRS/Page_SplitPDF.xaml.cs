@@ -693,9 +693,9 @@ namespace appSolutionRS
                             // one character longer.
                             string rutaRecibo = acpLocalShareFolder + @"InDiSeRS\" + acpCompanyCodeSelected.PadLeft(6, '0') + @"\RecibosEmitidos\" +
                             Convert.ToInt32(wAño).ToString("D4") + Convert.ToInt32(wMes).ToString("D2") + Convert.ToInt32(wSecuencia).ToString("D1") + "_" + textoIndexadoPDFActual + "_E.pdf";
+                            Directory.CreateDirectory(folder);
                             // File.Copy without overwrite throws if the slip already exists. That
                             // file is reported and the loop moves on to the next one.
-                            Directory.CreateDirectory(folder);
                             File.Copy(archivoOrigen, rutaRecibo);
                         }
                         catch (Exception ex)
