@@ -81,6 +81,7 @@ namespace TordaRix
             }
             catch (System.Exception)
             {
+                bi3 = new BitmapImage();
                 bi3.BeginInit();
                 bi3.UriSource = new Uri(acpSiteURL + "/Contexto/Images/LogoE000000.png", UriKind.Absolute);
                 bi3.EndInit();
