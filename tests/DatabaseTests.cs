@@ -39,7 +39,7 @@ public class DatabaseTests
     {
         string sql = new cmStrInsert_app().strInsert(ConnStr, "secParam");
 
-        Assert.Equal("INSERT INTO [secParam] (idEmpresa, idParam, idOrden, Numerico, Texto) VALUES (@idEmpresa, @idParam, @idOrden, @Numerico, @Texto)",
+        Assert.Equal("INSERT INTO [secParam] ([idEmpresa], [idParam], [idOrden], [Numerico], [Texto]) VALUES (@idEmpresa, @idParam, @idOrden, @Numerico, @Texto)",
                      sql, ignoreCase: true);
     }
 
@@ -52,6 +52,20 @@ public class DatabaseTests
                                                       2, new[] { "@idEmpresa", "@idParam" }, new object[] { "42", 906 });
         Assert.Equal(2.5m, ds.Tables[0].Rows[0]["Numerico"]);
         Assert.Equal("Secuencia tres", ds.Tables[0].Rows[0]["Texto"]);
+        Assert.Throws<SqlException>(() => new cmInsertElement_app().Insert_Element(ConnStr, new object[] { "cuarenta", 906, 4, 1m, "Mal" }, "secParam", 5));
+    }
+
+    [Fact]
+    public void Insert_Element_LeavesOutTheIdentity_AndQuotesTheColumnNames()
+    {
+        var cmd = new cmDB_app();
+        cmd.dba_NonQuery_Param(ConnStr, "CREATE TABLE pruebaAlta (id int IDENTITY(1,1) NOT NULL, [Fecha Alta] datetime NULL, [order] int NULL)", 0, new string[0], new object[0]);
+
+        new cmInsertElement_app().Insert_Element(ConnStr, new object[] { 0, new DateTime(2024, 3, 5), 7 }, "pruebaAlta", 3);
+
+        DataSet ds = cmd.dba_DataSet_Param(ConnStr, "SELECT id, [Fecha Alta] FROM pruebaAlta WHERE [order] = @order", 1, new[] { "@order" }, new object[] { 7 });
+        Assert.Equal(1, ds.Tables[0].Rows[0]["id"]);
+        Assert.Equal(new DateTime(2024, 3, 5), ds.Tables[0].Rows[0]["Fecha Alta"]);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Text.RegularExpressions;
 
 public class cmInsertElement_app
 {
@@ -39,7 +40,7 @@ public class cmInsertElement_app
 
         for (int k = 0; k < dsFields.Tables[0].Rows.Count; k++)
         {
-            Str_Param[k] = "@" + dsFields.Tables[0].Rows[k]["Column Name"].ToString();
+            Str_Param[k] = "@" + Regex.Replace(dsFields.Tables[0].Rows[k]["Column Name"].ToString(), @"\W", "_");
             Obj_Param[k] = set_Values[k];
         }
 
@@ -51,6 +52,7 @@ public class cmInsertElement_app
         }
         catch(Exception)
         {
+            throw;
         }
     }
 

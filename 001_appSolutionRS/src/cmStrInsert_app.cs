@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Data;
 
 public class cmStrInsert_app
@@ -25,6 +26,7 @@ public class cmStrInsert_app
                                            "ON ex.major_id = c.object_id AND ex.minor_id = c.column_id AND ex.name = 'MS_Description' " +
                                            "WHERE OBJECTPROPERTY(c.object_id, 'IsMsShipped')=0 " +
                                            "AND OBJECT_NAME(c.object_id) = @TableName " +
+                                           "AND c.is_identity = 0 AND c.is_computed = 0 AND c.system_type_id <> 189 " +
                                            "ORDER BY OBJECT_NAME(c.object_id), c.column_id";
 
         cmd = new cmDB_app();
@@ -44,11 +46,11 @@ public class cmStrInsert_app
         {
             if (k < cantFields)
             {
-                sqlInsert.Append(dtFields.Rows[k]["Column Name"].ToString() + ", ");
+                sqlInsert.Append("[" + dtFields.Rows[k]["Column Name"].ToString().Replace("]", "]]") + "], ");
             }
             else
             {
-                sqlInsert.Append(dtFields.Rows[k]["Column Name"].ToString());
+                sqlInsert.Append("[" + dtFields.Rows[k]["Column Name"].ToString().Replace("]", "]]") + "]");
             }
         }
 
@@ -58,11 +60,11 @@ public class cmStrInsert_app
         {
             if (k < cantFields)
             {
-                sqlInsert.Append("@" + dtFields.Rows[k]["Column Name"].ToString() + ", ");
+                sqlInsert.Append("@" + Regex.Replace(dtFields.Rows[k]["Column Name"].ToString(), @"\W", "_") + ", ");
             }
             else
             {
-                sqlInsert.Append("@" + dtFields.Rows[k]["Column Name"].ToString());
+                sqlInsert.Append("@" + Regex.Replace(dtFields.Rows[k]["Column Name"].ToString(), @"\W", "_"));
             }
         }
 

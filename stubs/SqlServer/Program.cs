@@ -20,7 +20,8 @@ CREATE DOMAIN datetime AS timestamp(3);
 CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
 CREATE SCHEMA sys;
 CREATE VIEW sys.columns AS
-  SELECT a.attrelid::int AS object_id, a.attname::text AS name, a.attnum::int AS column_id, a.atttypid::int AS system_type_id
+  SELECT a.attrelid::int AS object_id, a.attname::text AS name, a.attnum::int AS column_id, a.atttypid::int AS system_type_id,
+         (a.attidentity <> '')::int AS is_identity, (a.attgenerated <> '')::int AS is_computed
   FROM pg_attribute a JOIN pg_class t ON t.oid = a.attrelid
   WHERE t.relnamespace = 'public'::regnamespace AND t.relkind = 'r' AND a.attnum > 0 AND NOT a.attisdropped;
 CREATE VIEW sys.extended_properties AS

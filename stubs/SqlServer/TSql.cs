@@ -53,8 +53,8 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// One T-SQL statement as PostgreSQL: bracketed names, select-list aliases, TOP, national
-        /// character types and AS aliases (whose case is kept), and @parameters as $1, $2...
-        /// in the order of <paramref name="parameters"/>.
+        /// character types, AS aliases (whose case is kept), IDENTITY columns, and @parameters as
+        /// $1, $2... in the order of <paramref name="parameters"/>.
         /// </summary>
         public static string ToPostgres(string statement, IList<string> parameters)
         {
@@ -84,6 +84,8 @@ namespace SqlServerStandIn
             {
                 code = Regex.Replace(code, @"(?<![\w.""@])" + alias + @"(?![\w""])", "\"" + alias + "\"", RegexOptions.IgnoreCase);
             }
+
+            code = Regex.Replace(code, @"\bIDENTITY\s*\(\s*(\d+)\s*,\s*(\d+)\s*\)", "GENERATED ALWAYS AS IDENTITY (START WITH $1 INCREMENT BY $2)", RegexOptions.IgnoreCase);
 
             var names = parameters.Select(p => p.TrimStart('@')).ToList();
             code = Regex.Replace(code, @"@(\w+)", m =>

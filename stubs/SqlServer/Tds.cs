@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Numerics;
 using System.Text;
+using System.Text.RegularExpressions;
 using Npgsql;
 using NpgsqlTypes;
 
@@ -355,7 +356,10 @@ namespace SqlServerStandIn
                 {
                     foreach (object value in values)
                     {
-                        command.Parameters.Add(new NpgsqlParameter { NpgsqlDbType = NpgsqlDbType.Unknown, Value = Tds.ToText(value) });
+                        // SQL Server ignores a parameter that the statement does not use; PostgreSQL
+                        // needs a type for it.
+                        bool used = Regex.IsMatch(command.CommandText, @"\$" + (command.Parameters.Count + 1) + @"(?!\d)");
+                        command.Parameters.Add(new NpgsqlParameter { NpgsqlDbType = used ? NpgsqlDbType.Unknown : NpgsqlDbType.Text, Value = Tds.ToText(value) });
                     }
                     using (var reader = command.ExecuteReader())
                     {
