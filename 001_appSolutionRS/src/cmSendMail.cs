@@ -53,7 +53,7 @@ public class cmSendMail
         client.Port = mailPort;
         client.UseDefaultCredentials = false;
         client.Credentials = new NetworkCredential(mailAuthentication, mailPassword);
-        client.EnableSsl = false;
+        client.EnableSsl = true;
         client.DeliveryMethod = SmtpDeliveryMethod.Network;
 
         try
@@ -64,6 +64,9 @@ public class cmSendMail
         {
             msg = "ERROR. " + Ex.Message;
         }
+
+        client.Dispose();
+        message.Dispose();
 
         return msg;
 
