@@ -16,11 +16,13 @@ public class SignerTests
     {
         string file = Path.GetTempFileName();
         File.WriteAllText(file, "Recibo 2024032_20123456789");
+        File.WriteAllBytes(file + ".p7s", new byte[100000]);
 
         bool signed = new SignerDoc().SignNow7(Signer(), file, file + ".p7s", out string msg);
 
         Assert.True(signed);
         Assert.Equal("El componente resultó OK", msg);
+        Assert.True(new FileInfo(file + ".p7s").Length < 100000);
         var cms = new SignedCms(new ContentInfo(File.ReadAllBytes(file)), true);
         cms.Decode(File.ReadAllBytes(file + ".p7s"));
         cms.CheckSignature(true);

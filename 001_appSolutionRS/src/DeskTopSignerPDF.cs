@@ -168,7 +168,7 @@ public class DeskTopSignerPDF
         }
         catch (Exception)
         {
-            signature = new iTextSharp.text.pdf.security.X509Certificate2Signature(CertSelected, "SHA-1");
+            signature = new iTextSharp.text.pdf.security.X509Certificate2Signature(CertSelected, "SHA-256");
         }
 
         Org.BouncyCastle.X509.X509CertificateParser cp = new Org.BouncyCastle.X509.X509CertificateParser();
@@ -221,6 +221,9 @@ public class DeskTopSignerPDF
         {
             wStatus = "ERROR. " + Ex.Message;
         }
+
+        fs.Close();
+        pdfReader.Close();
 
         return wStatus;
 

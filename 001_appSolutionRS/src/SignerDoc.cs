@@ -21,6 +21,7 @@ public class SignerDoc
             System.IO.BinaryReader fs = new System.IO.BinaryReader(new System.IO.FileStream(filePathTextBox, System.IO.FileMode.Open, System.IO.FileAccess.Read));
             long flength = new System.IO.FileInfo(filePathTextBox).Length;
             SignedCms signedCms = new SignedCms(new ContentInfo(fs.ReadBytes((int)flength)), true);
+            fs.Close();
 
             CmsSigner signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, certSelected);
 
@@ -30,7 +31,7 @@ public class SignerDoc
             byte[] encodedMessage = signedCms.Encode();
             wResult = true;
 
-            using (Stream stream = File.OpenWrite(FileSigned))
+            using (Stream stream = File.Create(FileSigned))
             {
                 stream.Write(encodedMessage, 0, encodedMessage.Length);
                 wMessage = "El componente resultó OK";
