@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using appSolutionRS;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -40,12 +41,18 @@ public class PdfTests : IDisposable
         string text = new Utilidades().obtenerTextoFicheroPDF(Path.Combine(dir, "R1_" + mode + ".PDF"));
         Assert.Contains("Recibo de haberes", text);
         Assert.Contains(stamp, text);
+        using (var copy = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(dir, "R1_" + mode + ".PDF")))
+        {
+            var operators = copy.GetPage(1).Operations.Select(operation => operation.Operator).ToList();
+            int page = operators.IndexOf("Do");
+            Assert.True(page >= 0 && page < operators.LastIndexOf("Tj"), "the stamp is drawn over the source page");
+        }
     }
 
     [Fact]
-    public void ProcessPDF_MissingSource_WritesNothing()
+    public void ProcessPDF_MissingSource_ThrowsAndWritesNothing()
     {
-        new CreatePDF().ProcessPDF(dir, "R9_E.PDF", "X");
+        Assert.ThrowsAny<IOException>(() => new CreatePDF().ProcessPDF(dir, "R9_E.PDF", "X"));
 
         Assert.Empty(Directory.GetFiles(dir));
     }

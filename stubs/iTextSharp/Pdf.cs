@@ -87,6 +87,7 @@ namespace iTextSharp.text.pdf
         }
 
         public PdfContentByte DirectContent => new PdfContentByte(inner.DirectContent);
+        public PdfContentByte DirectContentUnder => new PdfContentByte(inner.DirectContentUnder);
 
         public PdfImportedPage GetImportedPage(PdfReader reader, int pageNumber)
         {

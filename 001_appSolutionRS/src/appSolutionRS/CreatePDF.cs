@@ -11,7 +11,7 @@ namespace appSolutionRS
     {
         /// <summary>
         /// Writes a new PDF next to the source; Mode X, C or D picks the suffix and stamp text. Any
-        /// error is swallowed, so the caller gets no signal of failure.
+        /// error is passed on to the caller.
         /// </summary>
         public void ProcessPDF(string di, string filePDF, string Mode)
         {
@@ -96,9 +96,9 @@ namespace appSolutionRS
 
                 PdfImportedPage page = writer.GetImportedPage(reader, 1);
 
-                // Stamps are drawn before the imported page, so opaque page content can cover
+                // The imported page goes under the stamps, so opaque page content cannot cover
                 // them.
-                cb.AddTemplate(page, 0, 0);
+                writer.DirectContentUnder.AddTemplate(page, 0, 0);
 
                 document.Close();
 
@@ -110,6 +110,7 @@ namespace appSolutionRS
             }
             catch(Exception)
             {
+                throw;
             }
         }
 
