@@ -67,7 +67,8 @@ internal class Utilidades
 
         try
         {
-            foreach (KeyValuePair<string, string> dato in new PdfReader(ficheroPDFIndexar).Info)
+            PdfReader lector = new PdfReader(ficheroPDFIndexar);
+            foreach (KeyValuePair<string, string> dato in lector.Info)
             {
                 if (metadatos != "")
                 {
@@ -78,6 +79,7 @@ internal class Utilidades
                     metadatos = dato.Key + " ===> " + dato.Value;
                 }
             }
+            lector.Close();
             return metadatos;
         }
         catch
@@ -222,11 +224,14 @@ internal class Utilidades
             parametro.Value = ficheroPDF;
             comando.Parameters.Add(parametro);
 
-            // CloseConnection closes the shared connection once this reader is closed.
-            OdbcDataReader lector = comando.ExecuteReader(CommandBehavior.CloseConnection);
-            lector.Read();
-            // An error shows a message box and returns false, the same as "not found".
-            return lector.GetInt32(0) > 0;
+            // The reader is closed before returning and the shared connection stays open for the
+            // update or insert that follows.
+            using (OdbcDataReader lector = comando.ExecuteReader())
+            {
+                lector.Read();
+                // An error shows a message box and returns false, the same as "not found".
+                return lector.GetInt32(0) > 0;
+            }
         }
         catch (Exception ex)
         {

@@ -264,6 +264,7 @@ namespace appSolutionRS
                 // the split button is enabled only once a readable PDF is named.
                 PdfReader pdfReader = new PdfReader(txtFicheroPDFOrigen.Text);
                 lInfoPDF.Text = pdfReader.NumberOfPages.ToString();
+                pdfReader.Close();
 
                 btSepararPaginasPDF.IsEnabled = true;
             }
@@ -358,11 +359,17 @@ namespace appSolutionRS
                 return;
             }
 
-            // Convert.ToInt32 throws on non-numeric text, so only numeric months reach the range
-            // check.
-            if (Convert.ToInt32(txtMes.Text) < 1 || Convert.ToInt32(txtMes.Text) > 12)
+            // A non-numeric month is reported the same as one out of range.
+            if (!int.TryParse(txtMes.Text, out int mes) || mes < 1 || mes > 12)
             {
                 MessageBox.Show("Período mal formado", "Proceso de Separación", MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
+
+            // At least one page per employee file, else the split loop would never advance.
+            if (!int.TryParse(txtCopiasEmpleado.Text, out int copias) || copias < 1)
+            {
+                MessageBox.Show("Copias por empleado mal formado", "Proceso de Separación", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
             }
 
@@ -393,6 +400,10 @@ namespace appSolutionRS
             }
 
             worker0.WorkerReportsProgress = true;
+            // Handlers from an earlier click are removed first, so each click runs the split once.
+            worker0.DoWork -= worker0_DoWork;
+            worker0.RunWorkerCompleted -= worker0_RunWorkerCompleted;
+            worker0.ProgressChanged -= worker0_ProgressChanged;
             worker0.DoWork += new DoWorkEventHandler(worker0_DoWork);
             worker0.RunWorkerCompleted += new RunWorkerCompletedEventHandler(worker0_RunWorkerCompleted);
             worker0.ProgressChanged += new ProgressChangedEventHandler(worker0_ProgressChanged);
@@ -404,7 +415,7 @@ namespace appSolutionRS
             wCarpetaDestinoPDF = txtCarpetaDestinoPDF.Text;
             outputPath = txtCarpetaDestinoPDF.Text;
             // Number of pages per employee file; the loop in worker0_DoWork steps through the
-            // source by this amount. A non-numeric value throws here, before the worker starts.
+            // source by this amount. It was checked above to be a number of at least 1.
             interval = Convert.ToInt32(txtCopiasEmpleado.Text);
 
             Canvas.SetTop(lbProcessMessage, 365);
@@ -418,6 +429,11 @@ namespace appSolutionRS
         public void worker0_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // After an error, the grid stays hidden, so renaming cannot start on a partial split.
+            if (e.Error != null)
+            {
+                Errors0 = true;
+                StrError0 = e.Error.Message;
+            }
             if (Errors0)
             {
                 MessageBox.Show("Error separando. " + StrError0, "Proceso de Separación", MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -467,6 +483,7 @@ namespace appSolutionRS
                 string pdfFileName = String.Format(pdfFile + "{0}", p);
                 SplitAndSaveInterval(pdfFilePath, outputPath, i, interval, pdfFileName);
             }
+            pdfReader.Close();
 
             //- Cargar Tabla Temporal
             try
@@ -539,6 +556,10 @@ namespace appSolutionRS
         private void btIndexarPDF_Click(object sender, EventArgs e)
         {
             worker.WorkerReportsProgress = true;
+            // Handlers from an earlier click are removed first, so each click renames once.
+            worker.DoWork -= worker_DoWork;
+            worker.RunWorkerCompleted -= worker_RunWorkerCompleted;
+            worker.ProgressChanged -= worker_ProgressChanged;
             worker.DoWork += new DoWorkEventHandler(worker_DoWork);
             worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(worker_RunWorkerCompleted);
             worker.ProgressChanged += new ProgressChangedEventHandler(worker_ProgressChanged);
@@ -707,6 +728,7 @@ namespace appSolutionRS
             }
             catch (Exception ex)
             {
+                Errors = true;
                 StrError = "(2) " + textoIndexadoPDFActual + " " + ex.Message;
             }
         }
