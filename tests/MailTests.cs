@@ -10,8 +10,7 @@ using Xunit;
 
 public class MailTests
 {
-    private static readonly X509Certificate2 ServerCertificate =
-        new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "signer.pfx"), "prueba");
+    private static readonly X509Certificate2 ServerCertificate = SignerTests.Signer();
 
     /// <summary>
     /// Answers one SMTP session on the listener, offering AUTH LOGIN only after STARTTLS. Returns the login

@@ -6,7 +6,7 @@ using Xunit;
 
 public class SignerTests
 {
-    private static X509Certificate2 Signer()
+    internal static X509Certificate2 Signer()
     {
         return new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "signer.pfx"), "prueba", X509KeyStorageFlags.Exportable);
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Text.RegularExpressions;
 
 public class cmInsertElement_app
 {
@@ -40,7 +39,7 @@ public class cmInsertElement_app
 
         for (int k = 0; k < dsFields.Tables[0].Rows.Count; k++)
         {
-            Str_Param[k] = "@" + Regex.Replace(dsFields.Tables[0].Rows[k]["Column Name"].ToString(), @"\W", "_");
+            Str_Param[k] = cmStrInsert_app.ParameterName(dsFields.Tables[0].Rows[k]["Column Name"].ToString());
             Obj_Param[k] = set_Values[k];
         }
 

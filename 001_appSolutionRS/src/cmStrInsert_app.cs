@@ -60,11 +60,11 @@ public class cmStrInsert_app
         {
             if (k < cantFields)
             {
-                sqlInsert.Append("@" + Regex.Replace(dtFields.Rows[k]["Column Name"].ToString(), @"\W", "_") + ", ");
+                sqlInsert.Append(ParameterName(dtFields.Rows[k]["Column Name"].ToString()) + ", ");
             }
             else
             {
-                sqlInsert.Append("@" + Regex.Replace(dtFields.Rows[k]["Column Name"].ToString(), @"\W", "_"));
+                sqlInsert.Append(ParameterName(dtFields.Rows[k]["Column Name"].ToString()));
             }
         }
 
@@ -72,5 +72,14 @@ public class cmStrInsert_app
 
         return sqlInsert.ToString();
 
+    }
+
+    /// <summary>
+    /// The parameter that stands for a column in the generated INSERT: characters not allowed in a
+    /// parameter name, such as spaces, become underscores.
+    /// </summary>
+    public static string ParameterName(string columnName)
+    {
+        return "@" + Regex.Replace(columnName, @"\W", "_");
     }
 }

@@ -414,9 +414,9 @@ namespace appSolutionRS
             // thread must not read WPF controls.
             wCarpetaDestinoPDF = txtCarpetaDestinoPDF.Text;
             outputPath = txtCarpetaDestinoPDF.Text;
-            // Number of pages per employee file; the loop in worker0_DoWork steps through the
-            // source by this amount. It was checked above to be a number of at least 1.
-            interval = Convert.ToInt32(txtCopiasEmpleado.Text);
+            // Number of pages per employee file, checked above; the loop in worker0_DoWork steps
+            // through the source by this amount.
+            interval = copias;
 
             Canvas.SetTop(lbProcessMessage, 365);
 
