@@ -218,8 +218,8 @@ namespace TordaRix
             {
                 // The DLL is loaded from the acpDataLocalHelper folder. Its namespace must match
                 // the file name, because the type is looked up as File.Page.
-                var ass = Assembly.LoadFrom(acpDataLocalHelper + @"\" + procedureDLL + ".dll");
-                t = ass.GetType(procedureDLL + "." + pageName);
+                var assembly = Assembly.LoadFrom(acpDataLocalHelper + @"\" + procedureDLL + ".dll");
+                t = assembly.GetType(procedureDLL + "." + pageName);
                 // A null type raises no error here. blnPage stays false and the "not implemented"
                 // message is shown.
                 if (t != null)

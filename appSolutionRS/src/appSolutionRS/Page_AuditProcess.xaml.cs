@@ -50,7 +50,7 @@ namespace appSolutionRS
 
         public string acpCompanyCodeSelected;
         public decimal acpCompany;
-        public System.Data.DataTable dt_uCert;  //Datatable para Grilla ucdgv Usuario
+        public System.Data.DataTable dt_Audit;  //Datatable para Grilla ucdgv Usuario
         public bool Flag_ucdgv;             // indica que hay filas agregadas a la grilla para mostrar
         #endregion
         public Page_AuditProcess()
@@ -128,23 +128,23 @@ namespace appSolutionRS
             DateTime dateSelection;
 
             // The table is created once; a later run would append rows to the existing ones.
-            if (dt_uCert == null)
+            if (dt_Audit == null)
             {
-                // defining the Cert data table
+                // defining the audit data table
 
-                dt_uCert = new System.Data.DataTable();
+                dt_Audit = new System.Data.DataTable();
 
                 DataColumn dc01 = new DataColumn("Fecha");
-                dt_uCert.Columns.Add(dc01);
+                dt_Audit.Columns.Add(dc01);
 
                 DataColumn dc02 = new DataColumn("Usuario");
-                dt_uCert.Columns.Add(dc02);
+                dt_Audit.Columns.Add(dc02);
 
                 DataColumn dc03 = new DataColumn("Proceso");
-                dt_uCert.Columns.Add(dc03);
+                dt_Audit.Columns.Add(dc03);
 
                 DataColumn dc04 = new DataColumn("Función");
-                dt_uCert.Columns.Add(dc04);
+                dt_Audit.Columns.Add(dc04);
             }
 
             dateSelection = Calendar1.SelectedDate.Value.Date;
@@ -166,44 +166,44 @@ namespace appSolutionRS
 
             foreach (DataRow dr_0 in dsDB.Tables[0].Rows)
             {
-                DataRow drCert = dt_uCert.NewRow();
+                DataRow drAudit = dt_Audit.NewRow();
                 {
-                    drCert["Fecha"] = dr_0["auDateTime"];
-                    drCert["Usuario"] = dr_0["auUser"];
-                    drCert["Proceso"] = dr_0["auProcess"];
-                    drCert["Función"] = dr_0["auFunction"];
+                    drAudit["Fecha"] = dr_0["auDateTime"];
+                    drAudit["Usuario"] = dr_0["auUser"];
+                    drAudit["Proceso"] = dr_0["auProcess"];
+                    drAudit["Función"] = dr_0["auFunction"];
                 }
-                dt_uCert.Rows.Add(drCert);
+                dt_Audit.Rows.Add(drAudit);
             }
 
             // Columns are added on every call, so they duplicate if this handler runs again on the
             // same page.
-            DataGridTextColumn c01_DocType = new DataGridTextColumn();
-            c01_DocType.Header = "Fecha";
-            c01_DocType.Binding = new Binding("Fecha");
-            c01_DocType.Width = 150;
-            ucdgv.Columns.Add(c01_DocType);
+            DataGridTextColumn c01_Fecha = new DataGridTextColumn();
+            c01_Fecha.Header = "Fecha";
+            c01_Fecha.Binding = new Binding("Fecha");
+            c01_Fecha.Width = 150;
+            ucdgv.Columns.Add(c01_Fecha);
 
-            DataGridTextColumn c01_DocName = new DataGridTextColumn();
-            c01_DocName.Header = "Usuario";
-            c01_DocName.Binding = new Binding("Usuario");
-            c01_DocName.Width = 100;
-            ucdgv.Columns.Add(c01_DocName);
+            DataGridTextColumn c01_Usuario = new DataGridTextColumn();
+            c01_Usuario.Header = "Usuario";
+            c01_Usuario.Binding = new Binding("Usuario");
+            c01_Usuario.Width = 100;
+            ucdgv.Columns.Add(c01_Usuario);
 
-            DataGridTextColumn c01_DocNro = new DataGridTextColumn();
-            c01_DocNro.Header = "Proceso";
-            c01_DocNro.Binding = new Binding("Proceso");
-            c01_DocNro.Width = 200;
-            ucdgv.Columns.Add(c01_DocNro);
+            DataGridTextColumn c01_Proceso = new DataGridTextColumn();
+            c01_Proceso.Header = "Proceso";
+            c01_Proceso.Binding = new Binding("Proceso");
+            c01_Proceso.Width = 200;
+            ucdgv.Columns.Add(c01_Proceso);
 
-            DataGridTextColumn c01_DocCant = new DataGridTextColumn();
-            c01_DocCant.Header = "Función";
-            c01_DocCant.Binding = new Binding("Función");
-            c01_DocCant.Width = 250;
-            ucdgv.Columns.Add(c01_DocCant);
+            DataGridTextColumn c01_Funcion = new DataGridTextColumn();
+            c01_Funcion.Header = "Función";
+            c01_Funcion.Binding = new Binding("Función");
+            c01_Funcion.Width = 250;
+            ucdgv.Columns.Add(c01_Funcion);
 
             // ItemsSource is bound to DataContext in XAML, so setting DataContext fills the grid.
-            ucdgv.DataContext = dt_uCert;
+            ucdgv.DataContext = dt_Audit;
             ucdgv.Visibility = Visibility.Visible;
 
             buEndCancel.Visibility = Visibility.Visible;
@@ -227,16 +227,16 @@ namespace appSolutionRS
             Excel.Workbook xlWorkBook = xlApp.Workbooks.Add();
             Excel.Worksheet xlWorkSheet = (Excel.Worksheet)xlWorkBook.Worksheets[1];
 
-            for (int j = 0; j < dt_uCert.Columns.Count; j++)
+            for (int j = 0; j < dt_Audit.Columns.Count; j++)
             {
-                xlWorkSheet.Cells[1, j + 1] = dt_uCert.Columns[j].ColumnName;
+                xlWorkSheet.Cells[1, j + 1] = dt_Audit.Columns[j].ColumnName;
             }
 
-            for (int i = 0; i < dt_uCert.Rows.Count; i++)
+            for (int i = 0; i < dt_Audit.Rows.Count; i++)
             {
-                for (int j = 0; j < dt_uCert.Columns.Count; j++)
+                for (int j = 0; j < dt_Audit.Columns.Count; j++)
                 {
-                    xlWorkSheet.Cells[i + 2, j + 1] = dt_uCert.Rows[i][j].ToString();
+                    xlWorkSheet.Cells[i + 2, j + 1] = dt_Audit.Rows[i][j].ToString();
                 }
             }
 

@@ -70,7 +70,7 @@ namespace appSolutionRS
         public string[] cList = new string[5000];
         #endregion Variables
 
-        #region Algo
+        #region Estado del proceso
         public int Cuenta;
         public int porc;
         public int kant;
@@ -102,7 +102,7 @@ namespace appSolutionRS
         public string pdfFilePath;
         public string outputPath;
         public int interval;
-        #endregion Algo
+        #endregion Estado del proceso
 
         #region Constructor Init variables
         public Page_SplitPDF()
@@ -288,7 +288,7 @@ namespace appSolutionRS
                 txtSecuencia.Text = "1";
             }
         }
-        #endregion Lists
+        #endregion ComboBox
         #endregion Change Events
 
         #region PDF Selection
