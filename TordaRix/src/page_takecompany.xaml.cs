@@ -143,8 +143,7 @@ namespace TordaRix
                 Str_Param[0] = "@idEmpresa"; Obj_Param[0] = Convert.ToInt32(acpCompanyCodeSelected);
                 Str_Param[1] = "@idParam"; Obj_Param[1] = 900;
                 dsDB = cmd.dba_DataSet_Param(acpConnStr, strDB, Cant_Param, Str_Param, Obj_Param);
-                DataTable dTemp = new DataTable();
-                dTemp = dsDB.Tables[0];
+                DataTable dTemp = dsDB.Tables[0];
                 cbCompanyCode.DisplayMemberPath = "CodName";
                 // The value is the whole CodName. cbCompanySelected recovers the id from the text
                 // before the first '-'.
@@ -178,7 +177,7 @@ namespace TordaRix
             {
                 // "17 - Name" gives "17". It is stored before validation, so a failed check below
                 // still leaves it in the properties.
-                acpCompanyCodeSelected = cbCompanyCode.SelectedValue.ToString().Split('-')[0].ToString().Trim();
+                acpCompanyCodeSelected = cbCompanyCode.SelectedValue.ToString().Split('-')[0].Trim();
                 Application.Current.Properties["acpCompanyCodeSelected"] = acpCompanyCodeSelected;
                 //
                 // Datos de la empresa para los considerandos de los Reingresos

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using iTextSharp.text.pdf;
-using run = System.Windows;
 
 public class DeskTopSignerPDF
 {
@@ -68,9 +67,7 @@ public class DeskTopSignerPDF
         System.IO.FileStream fs = new System.IO.FileStream(Target, System.IO.FileMode.Create, System.IO.FileAccess.Write);
         iTextSharp.text.pdf.PdfSignatureAppearance signatureAppearance = iTextSharp.text.pdf.PdfStamper.CreateSignature(pdfReader, fs, '\0', null, true).SignatureAppearance;
 
-        int hh = 0;
         DateTime myDateTime = System.DateTime.Now;
-        myDateTime = System.DateTime.Now.AddHours(hh);
 
         string pName = "Sin Datos";
 

@@ -113,11 +113,8 @@ public class SeekerCert
                                 wSn = words[j].Replace("SERIALNUMBER", "").Trim();
                                 wSn = wSn.Replace("=", "").Trim();
                                 wSn = wSn.Replace("RUC", "").Trim();
-                                int posi = wSn.Length;
-                                wSn = wSn.Substring(0, posi - 2);
-                                int valor = pUser.Length;
-                                string cad = pUser;
-                                if ((cad.Substring(0, valor - 1).Trim() == wSn.Trim()))
+                                wSn = wSn.Substring(0, wSn.Length - 2);
+                                if ((pUser.Substring(0, pUser.Length - 1).Trim() == wSn.Trim()))
                                 {
                                     CertificateFound = true;
                                     wstoreFound = k;
@@ -213,8 +210,7 @@ public class SeekerCert
         {
             store.Open(OpenFlags.ReadOnly);
 
-            collection = store.Certificates;
-            collection = collection.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+            collection = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
 
             Data_Table = new string[collection.Count, 1];
 
@@ -247,11 +243,8 @@ public class SeekerCert
                                 wSn = words[j].Replace("SERIALNUMBER", "").Trim();
                                 wSn = wSn.Replace("=", "").Trim();
                                 wSn = wSn.Replace("RUC", "").Trim();
-                                int posi = wSn.Length;
-                                wSn = wSn.Substring(0, posi - 2);
-                                int valor = pUser.Length;
-                                string cad = pUser;
-                                if ((cad.Substring(0, valor - 1).Trim() == wSn.Trim()))
+                                wSn = wSn.Substring(0, wSn.Length - 2);
+                                if ((pUser.Substring(0, pUser.Length - 1).Trim() == wSn.Trim()))
                                 {
                                     CertificateFound = true;
                                     kFound = k;

@@ -5,7 +5,6 @@ using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.Xml;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
-using run = System.Windows;
 
 public class SignerDoc
 {

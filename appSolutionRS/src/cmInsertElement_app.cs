@@ -33,9 +33,7 @@ public class cmInsertElement_app
         Str_Param[0] = "@TableName";
         Obj_Param[0] = TableName;
 
-        DataSet dsFields = new DataSet();
-
-        dsFields = cmd.dba_DataSet_Param(ConnStr, strSelect, Cant_Param, Str_Param, Obj_Param);
+        DataSet dsFields = cmd.dba_DataSet_Param(ConnStr, strSelect, Cant_Param, Str_Param, Obj_Param);
 
         for (int k = 0; k < dsFields.Tables[0].Rows.Count; k++)
         {

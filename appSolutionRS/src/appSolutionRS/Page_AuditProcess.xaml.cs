@@ -10,7 +10,6 @@ using System.Windows.Shapes;
 using System.IO;
 using Ionic.Zip;                                  //NECESARIO PARA TRABAJAR CON zip
 using System.Data;
-using System.Windows.Data;                       //NECESARIO PARA TRABAJAR CON BIND
 
 using System.Data.Odbc;
 using System.Data.SqlClient;

@@ -338,7 +338,7 @@ namespace appSolutionRS
             dgv.Visibility = Visibility.Visible;
 
             // Clears the previous run's entries so the grid shows only pages from this split.
-            for (int k = 0; k < 5000; k++)
+            for (int k = 0; k < cList.Length; k++)
             {
                 cList[k] = "";
                 arrayFileNameSelected[k] = "";
@@ -535,7 +535,7 @@ namespace appSolutionRS
                         cuilRecord.CUIL = pdfFileName;
                         // cList is indexed by page number and holds 5000 entries; the grid later
                         // lists every non-empty entry.
-                        cList[i] = cuilRecord.CUIL.ToString();
+                        cList[i] = cuilRecord.CUIL;
 
                         writer.AddPage(writer.GetImportedPage(reader, i));
                     }
@@ -695,7 +695,7 @@ namespace appSolutionRS
                 {
                     // The company code is left-padded to six digits, so "42" gives the folder
                     // "000042".
-                    string folder = acpLocalShareFolder + @"InDiSeRS\" + acpCompanyCodeSelected.ToString().PadLeft(6, '0') + @"\RecibosEmitidos\";
+                    string folder = acpLocalShareFolder + @"InDiSeRS\" + acpCompanyCodeSelected.PadLeft(6, '0') + @"\RecibosEmitidos\";
 
                     // Keeps only the 13 characters found, so the length test below always holds
                     // and only the hyphen at offset 2 is checked.
@@ -721,7 +721,7 @@ namespace appSolutionRS
                         }
                         catch (Exception ex)
                         {
-                            MessageBox.Show("ERROR: " + ficheroPDFIndexar + " - " + ex.Message.ToString());
+                            MessageBox.Show("ERROR: " + ficheroPDFIndexar + " - " + ex.Message);
                         }
                     }
                 }
