@@ -31,7 +31,7 @@ public class SeekerCert
         }
 
 
-        if ((pUser == "" & pIssuerName != ""))
+        if (pUser == "" & pIssuerName != "")
         {
             store.Open(OpenFlags.ReadOnly);
 
@@ -46,9 +46,9 @@ public class SeekerCert
                     enumerator.MoveNext();
                     certSelected = enumerator.Current;
 
-                    if ((!RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke))
+                    if (!RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke)
                     {
-                        if ((certSelected.HasPrivateKey))
+                        if (certSelected.HasPrivateKey)
                         {
                             CertificateFound = true;
                             pObjCert = certSelected;
@@ -76,7 +76,7 @@ public class SeekerCert
         }
 
 
-        if ((pUser != "" & pIssuerName != ""))
+        if (pUser != "" & pIssuerName != "")
         {
             store.Open(OpenFlags.ReadOnly);
             collection = store.Certificates.Find(X509FindType.FindByIssuerName, pIssuerName, true);
@@ -114,7 +114,7 @@ public class SeekerCert
                                 wSn = wSn.Replace("=", "").Trim();
                                 wSn = wSn.Replace("RUC", "").Trim();
                                 wSn = wSn.Substring(0, wSn.Length - 2);
-                                if ((pUser.Substring(0, pUser.Length - 1).Trim() == wSn.Trim()))
+                                if (pUser.Substring(0, pUser.Length - 1).Trim() == wSn.Trim())
                                 {
                                     CertificateFound = true;
                                     wstoreFound = k;
@@ -122,7 +122,7 @@ public class SeekerCert
                             }
                         }
 
-                        if ((System.Windows.Application.Current.Properties["ZEROSLEFT"].ToString() == "N" && words[j].Contains(pUser.Trim())))
+                        if (System.Windows.Application.Current.Properties["ZEROSLEFT"].ToString() == "N" && words[j].Contains(pUser.Trim()))
                         {
                             CertificateFound = true;
                             wstoreFound = k;
@@ -132,13 +132,13 @@ public class SeekerCert
             }
 
 
-            if ((CertificateFound))
+            if (CertificateFound)
             {
                 certSelected = new X509Certificate2(collection[wstoreFound].Handle);
 
-                if ((!RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke))
+                if (!RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke)
                 {
-                    if ((certSelected.HasPrivateKey))
+                    if (certSelected.HasPrivateKey)
                     {
                         CertificateFound = true;
                         pObjCert = certSelected;
@@ -160,7 +160,7 @@ public class SeekerCert
             }
         }
 
-        if ((pUser == "" & pIssuerName == ""))
+        if (pUser == "" & pIssuerName == "")
         {
             store.Open(OpenFlags.ReadOnly);
             collection = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
@@ -177,9 +177,9 @@ public class SeekerCert
                     enumerator.MoveNext();
                     certSelected = enumerator.Current;
 
-                    if ((!RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke))
+                    if (!RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke)
                     {
-                        if ((certSelected.HasPrivateKey))
+                        if (certSelected.HasPrivateKey)
                         {
                             CertificateFound = true;
                             pObjCert = certSelected;
@@ -206,7 +206,7 @@ public class SeekerCert
             }
         }
 
-        if ((pUser != "" & pIssuerName == ""))
+        if (pUser != "" & pIssuerName == "")
         {
             store.Open(OpenFlags.ReadOnly);
 
@@ -244,7 +244,7 @@ public class SeekerCert
                                 wSn = wSn.Replace("=", "").Trim();
                                 wSn = wSn.Replace("RUC", "").Trim();
                                 wSn = wSn.Substring(0, wSn.Length - 2);
-                                if ((pUser.Substring(0, pUser.Length - 1).Trim() == wSn.Trim()))
+                                if (pUser.Substring(0, pUser.Length - 1).Trim() == wSn.Trim())
                                 {
                                     CertificateFound = true;
                                     kFound = k;
@@ -252,7 +252,7 @@ public class SeekerCert
                             }
                         }
 
-                        if ((System.Windows.Application.Current.Properties["ZEROSLEFT"].ToString() == "N" && words[j].Contains(pUser.Trim())))
+                        if (System.Windows.Application.Current.Properties["ZEROSLEFT"].ToString() == "N" && words[j].Contains(pUser.Trim()))
                         {
                             CertificateFound = true;
                             kFound = k;
@@ -262,13 +262,13 @@ public class SeekerCert
             }
 
 
-            if ((CertificateFound))
+            if (CertificateFound)
             {
                 certSelected = new X509Certificate2(collection[kFound].Handle);
 
-                if ((!RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke))
+                if (!RevokeAnalize(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certSelected.GetRawCertData())) | !seekRevoke)
                 {
-                    if ((certSelected.HasPrivateKey))
+                    if (certSelected.HasPrivateKey)
                     {
                         CertificateFound = true;
                         pObjCert = certSelected;
@@ -311,7 +311,7 @@ public class SeekerCert
             byte[] data = client.DownloadData(urlCRL);
             Org.BouncyCastle.X509.X509Crl crl1 = new Org.BouncyCastle.X509.X509CrlParser().ReadCrl(data);
 
-            wRevoked = (crl1.IsRevoked(certi));
+            wRevoked = crl1.IsRevoked(certi);
         }
         catch (Exception)
         {
